@@ -49,12 +49,14 @@ public static class ChannelSlot
             // the OS closes it on process exit.
             _hold = new FileStream(Path.Combine(chDir, ".lock"),
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            _hold.Lock(0, 1);   // Mono 在 Linux 上不管 FileShare，靠这把锁挡住别的进程
             Acquired = ch;
             return true;
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
         catch (Exception ex) { Logger.Warn($"通道 {ch} 抢锁异常: {ex.Message}"); }
+        _hold?.Dispose();
         _hold = null;
         return false;
     }
@@ -80,7 +82,7 @@ public static class ChannelSlot
             {
                 // The probe opens and closes the file at once; only IOException counts as held by
                 // another process, other errors are ignored.
-                using (new FileStream(lockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+                using (var fs = new FileStream(lockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) fs.Lock(0, 1);
             }
             catch (IOException) { list.Add(ch); }
             catch { }

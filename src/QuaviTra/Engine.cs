@@ -66,6 +66,7 @@ public sealed class Engine
             // The heartbeat runs detached. It ends on cancellation or auth failure, and both of
             // these also end the wait below.
             _ = Task.Run(() => HeartbeatLoop(room));
+            _ = Task.Run(PullLoop);
 
             while (!_cts.IsCancellationRequested && !_authFailed && !t.IsCompleted) await Sleep(500);
             // Auth failure is checked before room state so the login-conflict message takes
@@ -116,6 +117,23 @@ public sealed class Engine
             catch (Exception ex) { Logger.Warn("心跳失败（继续重试，不停采集）: " + ex.Message); }
             // Heartbeat every 10 seconds; a cancellation during the wait ends the loop.
             try { await Task.Delay(10_000, _cts.Token); } catch { break; }
+        }
+    }
+
+    // 服务端排队的回复语音：采集中每隔几秒拉一条并播放。
+    private async Task PullLoop()
+    {
+        while (!_cts.IsCancellationRequested && !_authFailed)
+        {
+            try
+            {
+                var clip = await _srv.PullAsync(_token);
+                if (clip != null) PlayMp3(clip);
+            }
+            catch (AuthExpiredException) { _authFailed = true; break; }
+            catch (ObjectDisposedException) { break; }
+            catch (Exception ex) { Logger.Warn("拉取回复失败（继续重试）: " + ex.Message); }
+            try { await Task.Delay(3_000, _cts.Token); } catch { break; }
         }
     }
 

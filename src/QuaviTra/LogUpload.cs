@@ -98,7 +98,11 @@ public static class LogUpload
         sb.AppendLine("Windows 用户：" + Environment.UserName);
         sb.AppendLine("时区：" + TimeZoneInfo.Local.DisplayName);
         sb.AppendLine("进程位数：" + (Environment.Is64BitProcess ? "64" : "32") + "｜CPU 核数：" + Environment.ProcessorCount);
+#if !NETFRAMEWORK
         sb.AppendLine("内存：" + (GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024 / 1024) + " MB");
+#else
+        sb.AppendLine("内存：" + (new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / 1024 / 1024) + " MB");
+#endif
         // 环境诊断（依赖/助手/网页等）
         try { foreach (var l in Diagnostics.Snapshot()) sb.AppendLine(l); }
         catch (Exception e) { sb.AppendLine("（环境诊断收集失败：" + e.Message + "）"); }

@@ -38,7 +38,11 @@ public sealed class MainForm : Form
     private readonly CheckBox chkRemember = new() { Text = "记住密码", AutoSize = true };
     private readonly TextBox txtRoom = new()
     {
+#if !NETFRAMEWORK
         PlaceholderText = "留空 = 自动识别这个抖音号的直播间；也可以直接粘分享文字/链接/房间号"
+#else
+        AccessibleDescription = "留空 = 自动识别这个抖音号的直播间；也可以直接粘分享文字/链接/房间号"
+#endif
     };
     private readonly Label lblInfo = new() { AutoSize = false, Height = 20, ForeColor = Color.DimGray, AutoEllipsis = true };
     private readonly Button btnScan = new() { Text = "扫码登录", Width = 100, Height = 32 };
@@ -590,7 +594,7 @@ public sealed class MainForm : Form
         {
             if (btn != null) { btn.Enabled = false; btn.Text = "正在上传…"; }
             Logger.Info("客户点了「上传日志给客服」，开始上传");
-            var result = await LogUpload.UploadAsync("客户手动点上传", showError: false);
+            var result = await LogUpload.UploadAsync("客户手动点上传", silent: true);
             MessageBox.Show(result.StartsWith("已上传")
                 ? "日志已经传到服务器了。\n\n客服那边可以直接看到，你不用再发文件。"
                 : "上传没成功：" + result + "\n\n已改成打包到桌面，把这个文件发给客服即可。"

@@ -22,6 +22,7 @@ namespace QuaviTra
 
         public ServerClient(string baseUrl)
         {
+#if !NETFRAMEWORK
             var handler = new SocketsHttpHandler
             {
                 AllowAutoRedirect = false,
@@ -34,6 +35,9 @@ namespace QuaviTra
                 ConnectCallback = ConnectAnyAsync,
 #pragma warning restore CA2000
             };
+#else
+            var handler = new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false };
+#endif
             _http = new HttpClient(handler)
             {
                 BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"),
@@ -44,6 +48,7 @@ namespace QuaviTra
             _http.DefaultRequestHeaders.Add("User-Agent", "QuaviTra/" + AppConfig.ClientVersion.ToString(3));
         }
 
+#if !NETFRAMEWORK
         // 自己解析并建连：解析限时 DnsBudget，所有地址的 TCP 建连共享 TcpBudget；
         // 解析不出地址时退回上次连通的 IP。
         private static readonly TimeSpan DnsBudget = TimeSpan.FromSeconds(3);
@@ -229,6 +234,7 @@ namespace QuaviTra
             }
         }
 #nullable restore warnings
+#endif
 
         private HttpRequestMessage NewReq(HttpMethod m, string path, string? body, string? token)
         {
@@ -458,6 +464,9 @@ namespace QuaviTra
         }
 
         public void Dispose() => _http.Dispose();
+
+        /// <summary>心跳返回的服务端通知。</summary>
+        public sealed record HeartbeatResult(string Notice, string NoticeId);
 
         /// <summary>账号登录/核验的结果。</summary>
         public sealed record LoginResult(
