@@ -1,0 +1,35 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace QuaviTra.Tests;
+
+public class ChromeLauncherTests
+{
+    [Fact]
+    public void A_browser_path_that_is_neither_Chrome_nor_Edge_is_refused()
+    {
+        var firefox = Path.Combine(TestEnv.Root, "firefox.exe");
+        File.WriteAllText(firefox, "");
+        Assert.Throws<ChromeLauncher.BrowserMissingException>(() => ChromeLauncher.FindBrowser(firefox));
+        Assert.Throws<ChromeLauncher.BrowserMissingException>(() => ChromeLauncher.FindBrowser(Path.Combine(TestEnv.Root, "nowhere", "chrome.exe")));
+        var chrome = Path.Combine(TestEnv.Root, "msedge.exe");
+        File.WriteAllText(chrome, "");
+        Assert.Equal(chrome, ChromeLauncher.FindBrowser("\"" + chrome + "\""));
+    }
+
+    [Fact]
+    public void A_taken_port_is_open_and_the_next_free_one_of_the_block_is_picked()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        try
+        {
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            Assert.True(ChromeLauncher.PortOpen(port));
+            var free = ChromeLauncher.PickFreePort(port);
+            Assert.InRange(free, port + 1, port + 19);
+            Assert.False(ChromeLauncher.PortOpen(free));
+        }
+        finally { l.Stop(); }
+    }
+}
