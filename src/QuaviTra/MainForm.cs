@@ -944,7 +944,7 @@ public sealed class MainForm : Form
                 SetRoomText("");          // 直播间留空 = 扫码后自动识别这个号自己的直播间
                 UpdateInfoLabel();
             }
-            var roomText = room;
+            var roomText = freshDouyin ? "" : room;   // 重新登录时不带着刚释放的直播间
             var r = await _srv.LoginAsync(account, pwd, "feeder");
             if (!r.Ok)
             {
