@@ -62,7 +62,7 @@ namespace QuaviTra
         public string ExpireAt { get; set; } = "";
         public string ChromePath { get; set; } = "";
         public bool Stealth { get; set; } = true;
-        public string CollectMode { get; set; } = "page";   // page | background
+        public string CollectMode { get; set; } = "page";   // page | poll（免浏览器）
 
         /// <summary>上次使用的通道号（"1"~"3"）——下次启动优先进它</summary>
         public string LastChannel { get; set; } = "1";

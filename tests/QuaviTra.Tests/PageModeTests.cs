@@ -44,13 +44,17 @@ public class PageModeTests
         await Stand.Until(() => Task.FromResult(!ChromeLauncher.PortOpen(room.Port)), 10, "browser closed");
     }
 
-    [Fact]
-    public async Task A_pasted_short_link_to_a_room_id_is_resolved_to_its_live_room()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_pasted_short_link_or_anchor_homepage_is_resolved_to_the_live_room(bool homepage)
     {
-        var (webRid, roomId) = await Stand.Room();
         var code = "s" + Guid.NewGuid().ToString("N").Substring(0, 7);
+        var secUid = "MS4wLjABAAAA" + code;
+        var (webRid, roomId) = await Stand.Room(secUid: secUid);
         await Stand.Post("https://v.douyin.com/admin/short", new { code, url = "https://webcast.amemv.com/douyin/webcast/reflow/" + roomId });
-        var (cfg, srv, token, _) = await EngineTests.Login($"主播正在直播，复制打开抖音 https://v.douyin.com/{code}/ 一起看", mode: "page");
+        var text = homepage ? $"主播主页 https://www.douyin.com/user/{secUid}?from=share" : $"主播正在直播，复制打开抖音 https://v.douyin.com/{code}/ 一起看";
+        var (cfg, srv, token, _) = await EngineTests.Login(text, mode: "page");
         cfg.SkipDouyinLogin = true;
         var room = new RoomEngine(cfg, ChromeLauncher.PickFreePort(9300), Path.Combine(TestEnv.Root, "profile-" + code), 1, srv, token, default, true);
         var run = room.RunAsync();
