@@ -15,7 +15,8 @@ public static class Diagnostics
         try
         {
             var path = ChromeLauncher.FindBrowser(cfg.ChromePath);
-            lines.Add($"浏览器：{path}（{ChromeLauncher.BrowserVersion(path)}）");
+            var version = ChromeLauncher.BrowserVersion(path);
+            lines.Add($"浏览器：{path}（{(version.Length > 0 ? version : "版本未知")}）");
         }
         catch (Exception e) { lines.Add("浏览器：未找到（" + e.Message + "）"); }
         // 三个通道的调试端口：9222 / 9242 / 9262
