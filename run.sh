@@ -9,7 +9,7 @@ root="$PWD"
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 packages=(mono-devel libmono-system-windows-forms4.0-cil libgdiplus ca-certificates-mono fonts-wqy-microhei
-          xvfb chromium openssl libssl-dev gcc curl python3)
+          xvfb x11-utils chromium openssl libssl-dev gcc curl python3)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -29,9 +29,10 @@ export QUAVITRA_OPEN_LOG="${QUAVITRA_OPEN_LOG:-/var/lib/quavitra-stubs/open.log}
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:77
-    if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X77 ]; then
+    if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
+        rm -f /tmp/.X77-lock /tmp/.X11-unix/X77   # left by an Xvfb that was killed
         Xvfb "$DISPLAY" -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 &
-        sleep 2
+        for _ in $(seq 50); do xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && break; sleep 0.2; done
     fi
 fi
 

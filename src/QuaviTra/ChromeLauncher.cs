@@ -27,9 +27,11 @@ public static class ChromeLauncher
     {
         try
         {
-            using var tcp = new TcpClient();
-            // 本机端口，300ms 连不上就当没开。
-            return tcp.ConnectAsync(IPAddress.Loopback, port).Wait(300) && tcp.Connected;
+            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false };
+            // 本机端口，1 秒连不上就当没开。非阻塞连接后直接 Poll，不等线程池，机器忙时也不误判。
+            try { s.Connect(IPAddress.Loopback, port); }
+            catch (SocketException e) when (e.SocketErrorCode is SocketError.WouldBlock or SocketError.InProgress) { }
+            return s.Poll(1_000_000, SelectMode.SelectWrite) && !s.Poll(0, SelectMode.SelectError);
         }
         catch { return false; }
     }

@@ -22,25 +22,30 @@ public class PageModeTests
         engine.DouyinDetected += n => douyin = n;
         engine.RoomDetected += (r, n) => detected = r + "/" + n;
         var run = engine.RunAsync();
+        RoomEngine? room = null;
+        try
+        {
+            // The QR window is brought on screen once the state says so.
+            await Stand.Until(() => Task.FromResult(engine.Room is { State: RoomEngine.RoomState.WaitingLogin, WindowShown: true }), 40, "QR window shown");
+            room = engine.Room!;
+            await ScanQr("扫码人", webRid);
+            await Stand.Until(() => Task.FromResult(room.State == RoomEngine.RoomState.Live), 40, "live");
+            Assert.Equal("扫码人", douyin);
+            Assert.Equal(webRid + "/扫码人", detected);
+            Assert.False(room.WindowShown);
+            Assert.Equal("https://live.douyin.com/" + webRid, room.HeartbeatRoomUrl);
 
-        await Stand.Until(() => Task.FromResult(engine.Room?.State == RoomEngine.RoomState.WaitingLogin), 40, "waiting for QR");
-        var room = engine.Room!;
-        Assert.True(room.WindowShown);
-        await ScanQr("扫码人", webRid);
-        await Stand.Until(() => Task.FromResult(room.State == RoomEngine.RoomState.Live), 40, "live");
-        Assert.Equal("扫码人", douyin);
-        Assert.Equal(webRid + "/扫码人", detected);
-        Assert.False(room.WindowShown);
-        Assert.Equal("https://live.douyin.com/" + webRid, room.HeartbeatRoomUrl);
-
-        await Task.Delay(3000);
-        await Stand.Chat(webRid, "观众丁", "你好呀");
-        await Stand.Until(async () => (await Stand.Danmu(user)).Contains("观众丁：你好呀"), 20, "chat reported");
-        Assert.Equal(1, room.Reported);
-
-        engine.Stop();
-        await run;
-        Assert.Equal(RoomEngine.RoomState.Stopped, room.State);
+            await Task.Delay(3000);
+            await Stand.Chat(webRid, "观众丁", "你好呀");
+            await Stand.Until(async () => (await Stand.Danmu(user)).Contains("观众丁：你好呀"), 20, "chat reported");
+            Assert.Equal(1, room.Reported);
+        }
+        finally
+        {
+            engine.Stop();
+            await run;
+        }
+        Assert.Equal(RoomEngine.RoomState.Stopped, room!.State);
         await Stand.Until(() => Task.FromResult(!ChromeLauncher.PortOpen(room.Port)), 10, "browser closed");
     }
 
