@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace QuaviTra;
 
 /// <summary>
@@ -44,12 +42,8 @@ public sealed class UpdateDialog : Form
         btnOpen.Click += (s, e) =>
         {
             Copy();
-            try
-            {
-                Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true });
-                Opened = true;
-            }
-            catch (Exception ex) { Logger.Warn("打开下载页失败: " + ex.Message); }
+            Opened = ChromeLauncher.OpenDownloadPage(_url, out var err);
+            if (!Opened) Logger.Warn("打开下载页失败: " + err);
             Close();
         };
         btnCopy.Click += (s, e) => Copy();
