@@ -37,4 +37,4 @@ build() { # build <name> [libs...]
 
 build crypt32 -lcrypto -ldl
 build kernel32
-build winmm -pthread
+build winmm
