@@ -6,7 +6,7 @@ namespace QuaviTra.Tests;
 public class ChromeLauncherTests
 {
     [Fact]
-    public void A_browser_path_that_is_neither_Chrome_nor_Edge_is_refused()
+    public void A_browser_path_that_is_neither_Chrome_nor_Edge_is_refused_and_one_too_old_or_not_startable_is_broken()
     {
         var firefox = Path.Combine(TestEnv.Root, "firefox.exe");
         File.WriteAllText(firefox, "");
@@ -15,6 +15,20 @@ public class ChromeLauncherTests
         var chrome = Path.Combine(TestEnv.Root, "msedge.exe");
         File.WriteAllText(chrome, "");
         Assert.Equal(chrome, ChromeLauncher.FindBrowser("\"" + chrome + "\""));
+
+        // A browser the engine starts itself fails RunAsync at once, before its task, so the fix dialog gets the type.
+        var old = Path.Combine(TestEnv.Root, "old", "chrome.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(old)!);
+        File.Copy(typeof(object).Assembly.Location, old);   // file version 4.x
+        var stuck = Path.Combine(TestEnv.Root, "chrome");
+        File.WriteAllText(stuck, "");                        // not executable
+        foreach (var path in new[] { old, stuck })
+        {
+            var cfg = new AppConfig { ChromePath = path, CollectMode = "page" };
+            var room = new RoomEngine(cfg, ChromeLauncher.PickFreePort(9400), Path.Combine(TestEnv.Root, "profile-broken"), 0, null!, "", default, true);
+            Assert.IsType<ChromeLauncher.BrowserBrokenException>(Record.Exception(() => { room.RunAsync(); }));
+            Assert.Equal(RoomEngine.RoomState.Stopped, room.State);
+        }
     }
 
     [Fact]
