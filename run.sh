@@ -26,6 +26,8 @@ export LD_LIBRARY_PATH="$root/stubs/native/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PA
 export PATH="$root/stubs/bin:$PATH"
 export QUAVITRA_MCI_LOG="${QUAVITRA_MCI_LOG:-/var/lib/quavitra-stubs/mci.log}"
 export QUAVITRA_OPEN_LOG="${QUAVITRA_OPEN_LOG:-/var/lib/quavitra-stubs/open.log}"
+# 上传日志给客服 falls back to a zip on the desktop, which Windows always has and a fresh home here lacks.
+mkdir -p "$HOME/Desktop"
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:77
