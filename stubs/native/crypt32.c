@@ -42,8 +42,9 @@ __attribute__((constructor)) static void load_kernel32_stand_in(void)
 {
     Dl_info info;
     char path[4096];
-    if (dladdr((void *)&load_kernel32_stand_in, &info) && info.dli_fname && strrchr(info.dli_fname, '/')) {
-        snprintf(path, sizeof path, "%.*s/libkernel32.so", (int)(strrchr(info.dli_fname, '/') - info.dli_fname), info.dli_fname);
+    const char *slash = dladdr((void *)&load_kernel32_stand_in, &info) && info.dli_fname ? strrchr(info.dli_fname, '/') : NULL;
+    if (slash) {
+        snprintf(path, sizeof path, "%.*s/libkernel32.so", (int)(slash - info.dli_fname), info.dli_fname);
         if (dlopen(path, RTLD_NOW | RTLD_GLOBAL)) return;
     }
     dlopen("libkernel32.so", RTLD_NOW | RTLD_GLOBAL);

@@ -34,12 +34,12 @@ static long long size;
 static uint32_t record(uint32_t rc, const char *verb, const char *fmt, ...)
 {
     const char *log = getenv("QUAVITRA_MCI_LOG");
-    FILE *f = log && *log ? fopen(log, "a") : NULL;
+    FILE *f = log && *log ? fopen(log, "a") : NULL, *out = f ? f : stderr;
     va_list ap;
     va_start(ap, fmt);
-    fprintf(f ? f : stderr, "winmm: %s rc=%u ", verb, rc);
-    vfprintf(f ? f : stderr, fmt, ap);
-    fputc('\n', f ? f : stderr);
+    fprintf(out, "winmm: %s rc=%u ", verb, rc);
+    vfprintf(out, fmt, ap);
+    fputc('\n', out);
     va_end(ap);
     if (f) fclose(f);
     return rc;
