@@ -120,8 +120,9 @@ start_server() {
         || { tail -n 30 "$state/build.log"; say "build failed (log: $state/build.log)"; exit 1; }
     say "starting server (log: $log)"
     echo "---- $(date '+%F %T') start" >>"$log"
-    (cd "$(dirname "$dll")" && QUAVITRA_STUBS_STATE="$state" setsid bash -c 'echo $$ >"$1"; exec dotnet "$2"' _ "$pidfile" "$dll" \
-        </dev/null >>"$log" 2>&1 &)
+    # The redirects hold for the whole subshell, so that nothing left running keeps the caller's output (a pipe) open.
+    (cd "$(dirname "$dll")" && QUAVITRA_STUBS_STATE="$state" setsid bash -c 'echo $$ >"$1"; exec dotnet "$2"' _ "$pidfile" "$dll" &) \
+        </dev/null >>"$log" 2>&1
     for i in $(seq 120); do
         if answers; then
             echo "$stamp" >"$state/server.stamp"
