@@ -1125,8 +1125,9 @@ public sealed class MainForm : Form
         }
         finally
         {
-            // _engine is cleared first so that the wait loops in StopThenClose and
-            // BtnRelogin_Click see the stop as early as possible. Logout runs only when LoginAsync
+            // _engine is cleared first. The wait loops in StopThenClose and BtnRelogin_Click also
+            // wait for _channel, cleared only after the logout and the slot release below, so a
+            // close does not end the process with them pending. Logout runs only when LoginAsync
             // succeeded and produced a token. The channel slot is released on every path,
             // including the early "window full" return (Acquire returned empty then, so there is
             // nothing held), login failure and exceptions.
@@ -1255,7 +1256,7 @@ public sealed class MainForm : Form
         try { _engine?.Stop(); } catch { }
 
         // 最多等 8 秒让采集停下，不冻住界面；超时就强制关掉采集浏览器再退出
-        for (var i = 0; i < 160 && _engine != null; i++)
+        for (var i = 0; i < 160 && (_engine != null || _channel.Length > 0); i++)
         {
             try { await Task.Delay(50); } catch { break; }
         }
