@@ -72,7 +72,7 @@ public static class ChannelSlot
     public static List<string> OtherRunningChannels(string account)
     {
         var list = new List<string>();
-        for (int i = 1; i <= 3; i++)
+        for (int i = 1; i <= AppConfig.MaxChannels; i++)
         {
             var ch = i.ToString();
             if (ch == Acquired) continue;
@@ -94,7 +94,7 @@ public static class ChannelSlot
     {
         // A prefer value other than 1 to 3 is ignored; prefer "2" gives 2, 1, 3.
         if (prefer is "1" or "2" or "3") yield return prefer;
-        for (int i = 1; i <= 3; i++)
+        for (int i = 1; i <= AppConfig.MaxChannels; i++)
         {
             var ch = i.ToString();
             if (ch != prefer) yield return ch;

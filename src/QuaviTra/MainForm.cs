@@ -914,9 +914,9 @@ public sealed class MainForm : Form
             var ch = ChannelSlot.Acquire(account, _cfg.LastChannel);
             if (ch.Length == 0)
             {
-                Logger.Warn($"窗口已满：{account} 本机已有 {3} 个窗口在采");
+                Logger.Warn($"窗口已满：{account} 本机已有 {AppConfig.MaxChannels} 个窗口在采");
                 MessageBox.Show(
-                    $"这个账号已经开了 {3} 个采集窗口。\n\n" +
+                    $"这个账号已经开了 {AppConfig.MaxChannels} 个采集窗口。\n\n" +
                     "要采新的直播间，请先关掉一个窗口（点「停止」或退出），或者用另一个账号登录。",
                     "窗口已满", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
