@@ -137,8 +137,7 @@ public static class LogUpload
                 var start = Math.Max(0, fs.Length - TailPerFile);
                 fs.Seek(start, SeekOrigin.Begin);
                 using var sr = new StreamReader(fs, Encoding.UTF8);
-                var txt = sr.ReadToEnd();
-                sb.AppendLine(txt);
+                sb.AppendLine(sr.ReadToEnd());
             }
             catch (Exception e) { sb.AppendLine("（读取失败：" + e.Message + "）"); }
         }

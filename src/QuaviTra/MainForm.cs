@@ -32,7 +32,7 @@ public sealed class MainForm : Form
     private bool _starting;               // 正在登录 / 启动窗口，防止重复点击
 
     // —— 控件 ——
-    private readonly TextBox txtUser = new() { };
+    private readonly TextBox txtUser = new();
     private readonly TextBox txtPwd = new() { UseSystemPasswordChar = true };
     private readonly Button btnLogin = new() { Text = "登录", Width = 64, Height = 29 };
     private readonly CheckBox chkRemember = new() { Text = "记住密码", AutoSize = true };

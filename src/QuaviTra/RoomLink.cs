@@ -115,13 +115,12 @@ public static class RoomLink
                 Add(new(LinkKind.WebRid, rid));
         }
         // 纯数字:6-14 位 = webrid;15+ = roomId。
-        var bare = text.Trim();
         // A whole paste of only digits: 6–14 characters is a webrid, 15–24 a roomId, and 25 or
         // more is ignored.
-        if (bare.Length >= 6 && IsDigits(bare, 6, 24))
+        if (text.Length >= 6 && IsDigits(text, 6, 24))
         {
-            if (bare.Length >= 15) Add(new(LinkKind.RoomId, bare));
-            else Add(new(LinkKind.WebRid, bare));
+            if (text.Length >= 15) Add(new(LinkKind.RoomId, text));
+            else Add(new(LinkKind.WebRid, text));
         }
 
         // best kind 优先:webrid > roomId > shortUrl > secUid
