@@ -197,7 +197,7 @@ public sealed class CdpClient : IAsyncDisposable
     /// <summary>
     /// 取要连接的目标(页签)。注意不能按 webSocketDebuggerUrl 存不存在过滤 ——
     /// Chrome 147 起启用 targetfilter(DEPS 491399),页签只有连上去才会填进 json/list,
-    /// 未连接前该字段为空,过滤掉会导致永远取不到(现场两次愚蠢码皆因此)。
+    /// 未连接前该字段为空,过滤掉会导致永远取不到(现场两次故障皆因此)。
     /// </summary>
     public static async Task<string> PickTargetWsAsync(int port, bool preferDouyin)
     {
